@@ -27,8 +27,8 @@ public class LoadConfig : MonoBehaviour
     /// </summary>
     string[] curFileName = new string[20];
     /// <summary>
-    /// Indexed both by displaySetup entry position (cleared in checkForPopperScreens) and by PUPID
-    /// (set there and read in onNewGameSelect); PUPIDs above 19 throw IndexOutOfRangeException.
+    /// Indexed by PUPID (cleared and set in checkForPopperScreens, read in onNewGameSelect);
+    /// PUPIDs above 19 throw IndexOutOfRangeException.
     /// </summary>
     bool[] useWebMedia = new bool[20];
     /// <summary>
@@ -341,7 +341,7 @@ public class LoadConfig : MonoBehaviour
                     int PUPID = displayData[a]["PUPID"];
                     if (PUPID == i)
                     {
-                        useWebMedia[a] = false;
+                        useWebMedia[PUPID] = false;
                         UwcWindowTexture myTextCap;
                         int invX;
                         int invY;
@@ -436,9 +436,8 @@ public class LoadConfig : MonoBehaviour
                             if (targetGM.transform.FindDeepChild("POPPER" + PUPID) != null)
                             {
                                 Debug.Log("Making media video Player for display " + PUPID);
-                                // The flag is stored under the PUPID here, while the entry
-                                // position was cleared above; onNewGameSelect reads it by PUPID 0
-                                // to 10.
+                                // The flag is stored under the PUPID, as it was cleared above;
+                                // onNewGameSelect reads it by PUPID 0 to 10.
                                 useWebMedia[PUPID] = true;
                                 VideoPlayer video = targetGM.transform.FindDeepChild("POPPER" + PUPID).gameObject.AddComponent<VideoPlayer>();
                                 video.url = myExeDir+"models/default.mp4";
@@ -867,8 +866,8 @@ public class LoadConfig : MonoBehaviour
                 JSONNode tFile = o["mFile" + i];
                 if (tFile != curFileName[i])
                 {
-                    // GameObject.Find searches the whole scene, but the texture writes below use
-                    // the room model, so a cabinet POPPER slot gets mismatched.
+                    // GameObject.Find searches the whole scene; the texture writes below go to
+                    // the player's own object, in the cabinet or the room.
                     VideoPlayer myV = GameObject.Find("POPPER" + i).GetComponent<VideoPlayer>();
                     if (Path.GetExtension((string)tFile).ToLower() == ".mp4")
                     {
@@ -879,8 +878,8 @@ public class LoadConfig : MonoBehaviour
                             myV.enabled = true;
                             var tempmat = new Texture2D(1, 1);
                             tempmat.SetPixel(0, 0, Color.black);
-                            tempmat.Resize(PopperRoomObj.transform.FindDeepChild("POPPER" + i).GetComponent<Renderer>().material.mainTexture.width, PopperRoomObj.transform.FindDeepChild("POPPER" + i).GetComponent<Renderer>().material.mainTexture.height);
-                            PopperRoomObj.transform.FindDeepChild("POPPER" + i).GetComponent<Renderer>().material.mainTexture = tempmat;
+                            tempmat.Resize(myV.gameObject.GetComponent<Renderer>().material.mainTexture.width, myV.gameObject.GetComponent<Renderer>().material.mainTexture.height);
+                            myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempmat;
                             myV.url = (string)tFile;
                             myV.Play();
                         }
@@ -901,7 +900,7 @@ public class LoadConfig : MonoBehaviour
                         var tempmat = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                         // LoadImage resizes the 2x2 texture to the image's size.
                         ImageConversion.LoadImage(tempmat, tBuffer);
-                        PopperRoomObj.transform.FindDeepChild("POPPER" + i).GetComponent<Renderer>().material.mainTexture = tempmat;
+                        myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempmat;
                     }
                     curFileName[i] = (string)tFile;
                 }

@@ -114,9 +114,22 @@ public sealed class Room : IDisposable
         for (int i = 0; i < count; i++) Engine.Frame(deltaTime);
     }
 
+    /// <summary>Runs frames until the condition holds, for at most some seconds of real time.</summary>
+    public bool Until(Func<bool> condition, float seconds = 10)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition() && DateTime.Now < end)
+        {
+            Frames(1);
+            System.Threading.Thread.Sleep(5);
+        }
+        return condition();
+    }
+
     public void Run(string command) => Player.Apply(command);
 
     public static GameObject Find(string name) => Player.Lookup(name);
+    public static T Get<T>(string name) => Player.Lookup(name).GetComponent<T>();
 
     public string Messages => File.Exists("postmessage.log") ? File.ReadAllText("postmessage.log") : "";
 
