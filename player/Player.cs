@@ -182,7 +182,7 @@ public static class Player
 
     static string Show(object value)
     {
-        if (value is UnityEngine.Object o) return !o ? "null" : o is Texture tex ? tex.width + "x" + tex.height : o.name;
+        if (value is UnityEngine.Object o) return !o ? "null" : o is Texture2D tex ? tex.width + "x" + tex.height + (tex.width > 0 ? " " + tex.GetPixel(0, 0) : "") : o.name;
         if (value is ICollection list) return "[" + list.Count + "]";
         return value?.ToString() ?? "null";
     }

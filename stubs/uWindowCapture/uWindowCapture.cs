@@ -125,7 +125,7 @@ namespace uWindowCapture
                 renderer.material.mainTexture = tex;
             }
             if (scaleControlType == WindowTextureScaleControlType.BaseScale)
-                transform.localScale = new Vector3(window.width, window.height, 1) * (scalePer1000Pixel / 1000);
+                transform.localScale = new Vector3(window.width * scalePer1000Pixel / 1000, window.height * scalePer1000Pixel / 1000, 1);
         }
 
         public void RequestWindowUpdate() => Update();
