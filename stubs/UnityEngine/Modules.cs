@@ -50,8 +50,7 @@ namespace UnityEngine.XR
 
     public class XRInputSubsystem
     {
-        public TrackingOriginModeFlags trackingOriginMode { get; private set; }
-        public bool TrySetTrackingOriginMode(TrackingOriginModeFlags mode) { trackingOriginMode = mode; return true; }
+        public bool TrySetTrackingOriginMode(TrackingOriginModeFlags mode) => true;
         public bool TryRecenter() => true;
     }
 }
