@@ -194,7 +194,7 @@ public class RoomTests
                 var frames = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n")
                     .Concat(new byte[] { 0x81, (byte)body.Length }).Concat(body).ToArray();
                 stream.Write(frames, 0, frames.Length);
-                Thread.Sleep(300);
+                Thread.Sleep(500);
                 stream.Write(new byte[] { 0x88, 2, 0x03, 0xE8 }, 0, 4);
                 Thread.Sleep(300);
             }
@@ -205,7 +205,7 @@ public class RoomTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var server = new Thread(() => Serve(listener, "{\"mFile0\": \"shot.png\"}", "{\"mFile0\": \"web.mp4\"}"));
+        var server = new Thread(() => Serve(listener, "{\"mFile0\": \"shot.png\"}", "{\"mFile0\": \"web.mp4\"}")) { IsBackground = true };
         server.Start();
         using (var room = new Room())
         {
