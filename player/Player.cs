@@ -125,10 +125,12 @@ public static class Player
         manager.AddComponent<UwcWindowTextureManager>();
         manager.AddComponent<UwcHorizontalLayouter>();
         var ray = Make("RayCast").AddComponent<UwcRayCastExample>();
-        Make("From").transform.position = new Vector3(0, 0, -1);
-        Make("To").transform.position = new Vector3(0, 0, 1);
-        Set(ray, "from", Make("From").transform);
-        Set(ray, "to", Make("To").transform);
+        var from = Make("From").transform;
+        var to = Make("To").transform;
+        from.position = new Vector3(0, 0, -1);
+        to.position = new Vector3(0, 0, 1);
+        Set(ray, "from", from);
+        Set(ray, "to", to);
     }
 
     /// <summary>Applies one command as the scene's controller ray or menu would; false for quit.</summary>
