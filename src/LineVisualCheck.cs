@@ -30,10 +30,13 @@ public class LineVisualCheck : MonoBehaviour
 
     void Update()
     {
-        // alwaysOff leaves the line in whatever state it was in. It only hides the line if it was
-        // already hidden.
+        // alwaysOff hides the line, also when it was showing, and keeps it hidden.
         if (alwaysOff)
+        {
+            GetComponent<XRInteractorLineVisual>().enabled = false;
+            lineStatus = false;
             return;
+        }
 
         if (lineOverride > 0)
         {

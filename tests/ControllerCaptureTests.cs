@@ -36,8 +36,11 @@ public class ControllerCaptureTests
             room.Frames(1);
             Assert.False(line.enabled);
             check.lineOverride = 0;
-            check.alwaysOff = true;
             room.Run("pos " + Hand + " 1 1 1");
+            room.Frames(1);
+            Assert.True(line.enabled);
+            check.alwaysOff = true;
+            room.Run("pos " + Hand + " 2 2 2");
             room.Frames(1);
             Assert.False(line.enabled);
         }
