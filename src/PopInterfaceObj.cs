@@ -251,9 +251,9 @@ public class PopInterfaceObj : MonoBehaviour
         {
             //load up a new room.. models/VR_TEST.glb
             if (GameIsRunningState != 0) return; //ignore, we're already running something
-            // For example "popGotoRoom_VR_TEST" loads "models/VR_TEST.glb"; only the second part
-            // is used.
-            string newRoomGLB = "models/" + tagArgumentGame[1] + ".glb";
+            // For example "popGotoRoom_VR_TEST" loads "models/VR_TEST.glb": everything after the
+            // first underscore is the room's name.
+            string newRoomGLB = "models/" + popFunc.Substring(tagArgumentGame[0].Length + 1) + ".glb";
             GameObject.Find("Loading").GetComponent<LoadConfig>().loadPopperRoom(newRoomGLB);
 
 

@@ -17,8 +17,9 @@ public class FrontendTests
         room.Sql("INSERT INTO GAMES VALUES (5, 'lostworld', 'pinball,classic'), (6, 'lostw2', 'pinball,new'), (7, 'mm', 'arcade')");
         room.Desktop("window 0 0 400 300 202020 PUPControlForm", "window 100 100 740 580 ff8000 Lost World Pinball");
         room.Model("Room.glb", "POPLAUNCH_pinball", "POPLAUNCH_zzz", RunLocal + ":mesh:ff0000", "POPFUNCTION_12", "POPFUNCTION_3",
-            "POPRUNBAT_run.bat_Title:mesh", "POPGOTOROOM_Other", "POPGOTOPOS_1_0_2", "POPGOTOPOS_1_0_2_0_90_0", "POPPLAYMP4_a.mp4", "POPPLAYURL_u");
+            "POPRUNBAT_run.bat_Title:mesh", "POPGOTOROOM_Other", "POPGOTOROOM_VR_TEST", "POPGOTOPOS_1_0_2", "POPGOTOPOS_1_0_2_0_90_0", "POPPLAYMP4_a.mp4", "POPPLAYURL_u");
         room.Model("Other.glb", "Thing");
+        room.Model("VR_TEST.glb", "Test");
         File.WriteAllText("models/u.txt", "http://127.0.0.1/u.mp4");
         room.Start();
         return room;
@@ -121,6 +122,9 @@ public class FrontendTests
             room.Frames(3);
             Assert.Equal("Thing", Room.Find("PopperRoom").transform.GetChild(0).name);
             Assert.Equal("Other", Room.Get<Text>("RoomName").text);
+            room.Run("select POPGOTOROOM_VR_TEST");
+            room.Frames(3);
+            Assert.Equal(("Test", "VR_TEST"), (Room.Find("PopperRoom").transform.GetChild(0).name, Room.Get<Text>("RoomName").text));
         }
     }
 
