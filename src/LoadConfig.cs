@@ -526,7 +526,7 @@ public class LoadConfig : MonoBehaviour
                     lt.color = hexToColor(namedata[2]);
                     // Intensity in the name is a percent; with lights at 50, a name value of 150
                     // gives 1.5 * 0.5 = 0.75.
-                    float tint = (float.Parse(namedata[3]) / 100.0f);
+                    float tint = (float.Parse(namedata[3], System.Globalization.CultureInfo.InvariantCulture) / 100.0f);
                     // The undimmed value is kept so setDimmerValue can rescale from it later
                     // without compounding earlier dimming.
                     ltinfo.OriginalIntensity = tint;

@@ -3,6 +3,7 @@ using UnityEngine;
 using System.Runtime.InteropServices;
 using System;
 using System.IO;
+using System.Globalization;
 
 using Mono.Data.Sqlite;
 
@@ -262,14 +263,14 @@ public class PopInterfaceObj : MonoBehaviour
             if (GameIsRunningState != 0) return; //ignore, we're already running something
             //move to a pre-set position
             //popGotoPos_x.xx_y.yy_z.zz
-            GameObject.Find("XR Rig").transform.position = new Vector3(float.Parse(tagArgumentGame[1]),
-                    float.Parse(tagArgumentGame[2]), float.Parse(tagArgumentGame[3])) 
+            GameObject.Find("XR Rig").transform.position = new Vector3(float.Parse(tagArgumentGame[1], CultureInfo.InvariantCulture),
+                    float.Parse(tagArgumentGame[2], CultureInfo.InvariantCulture), float.Parse(tagArgumentGame[3], CultureInfo.InvariantCulture)) 
                     + GameObject.Find("CameraHomePos").transform.position;
             // Rotation is only applied when all three Euler angles follow the position.
             if (tagArgumentGame.Length >= 7)
             {
                 //one method works better with noteventor, but causes dizziness with our own teleporterr        
-                GameObject.Find("XR Rig").transform.rotation = Quaternion.Euler(float.Parse(tagArgumentGame[4]), float.Parse(tagArgumentGame[5]), float.Parse(tagArgumentGame[6]));
+                GameObject.Find("XR Rig").transform.rotation = Quaternion.Euler(float.Parse(tagArgumentGame[4], CultureInfo.InvariantCulture), float.Parse(tagArgumentGame[5], CultureInfo.InvariantCulture), float.Parse(tagArgumentGame[6], CultureInfo.InvariantCulture));
                 Debug.Log("move to rotation as well");
             }
         } else if (tagArgumentGame[0].ToUpper() == "POPFUNCTION")

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using uWindowCapture;
@@ -137,6 +138,11 @@ public class FrontendTests
             Assert.Equal((new Vector3(1, 0.5f, 2), 0f), (Room.Find("XR Rig").transform.position, Room.Find("XR Rig").transform.rotation.eulerAngles.y));
             room.Run("select POPGOTOPOS_1_0_2_0_90_0");
             Assert.Equal(90f, Room.Find("XR Rig").transform.rotation.eulerAngles.y, 3);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { room.Run("select POPGOTOPOS_1.5_0_2.25"); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(new Vector3(1.5f, 0.5f, 2.25f), Room.Find("XR Rig").transform.position);
         }
     }
 
