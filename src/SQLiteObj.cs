@@ -23,8 +23,9 @@ public class SQLiteObj : MonoBehaviour
     public int getGameID(string GameTag, string searchField)
     {
         int gameIdNotFound = -1;
-        // Relies on Start having created the connection first.
-        using (DatabaseConnection)
+        // Relies on Start having created the connection first. It is closed, not disposed, after
+        // each lookup, so the next lookup can open it again.
+        try
         {
             DatabaseConnection.Open(); //Open connection to the database.       
 
@@ -54,6 +55,12 @@ public class SQLiteObj : MonoBehaviour
             DatabaseConnection.Close(); // close the connection to the database
             return gameIdNotFound;
 
+        }
+        finally
+        {
+            reader?.Dispose();
+            DatabaseCommand?.Dispose();
+            DatabaseConnection.Close();
         }
     }
 
