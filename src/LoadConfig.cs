@@ -1071,8 +1071,12 @@ public class LoadConfig : MonoBehaviour
         {
             Debug.Log("Connection closed!");
             webSocketAlive = 2;
-            // Each close adds another repeating DoCheck; only the OnOpen cancel removes them.
-            InvokeRepeating("DoCheck", 2.0f, 10.0f);
+            // One repeating DoCheck at a time: a failed retry closes again while it runs, and the
+            // OnOpen cancel removes it.
+            if (!IsInvoking("DoCheck"))
+            {
+                InvokeRepeating("DoCheck", 2.0f, 10.0f);
+            }
         };
 
         // Every message is treated as a game-select JSON.

@@ -223,6 +223,15 @@ public class RoomTests
         }
         server.Join();
         listener.Stop();
+        using (var room = new Room())
+        {
+            room.Settings["UsePopperWeb"] = 1;
+            room.Settings["URL"] = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            room.Start();
+            for (int i = 0; i < 250; i++) { room.Frames(1); Thread.Sleep(5); }
+            // With the server gone it retries 2 s after the first close, then every 10 s.
+            Assert.Equal(4, Regex.Matches(room.Log.ToString(), "Connection closed!").Count);
+        }
     }
 
     [Fact]

@@ -128,6 +128,7 @@ namespace UnityEngine
             Engine.invokes.Add(new Engine.Invocation { target = this, method = methodName, due = Time.time + time, repeat = repeatRate });
         public void CancelInvoke() => Engine.invokes.RemoveAll(i => i.target == this);
         public void CancelInvoke(string methodName) => Engine.invokes.RemoveAll(i => i.target == this && i.method == methodName);
+        public bool IsInvoking(string methodName) => Engine.invokes.Any(i => i.target == this && i.method == methodName);
     }
 
     public class Transform : Component, IEnumerable
