@@ -51,7 +51,7 @@ public class PopInterfaceObj : MonoBehaviour
     string myExeDir;
     /// <summary>
     /// Undoes what POPRUNLOCAL set up: it re-enables the collider and removes the capture
-    /// component. It also restores the material saved before the shader swap.
+    /// component. It also restores the shader and material saved before the shader swap.
     /// </summary>
     void onGameEnded()
     {
@@ -62,6 +62,7 @@ public class PopInterfaceObj : MonoBehaviour
         Debug.Log("restorying 2d texture");
         if (mameBackup)
         {
+            GameRunning.GetComponent<Renderer>().material.shader = mameBackup.shader;
             GameRunning.GetComponent<Renderer>().material.CopyPropertiesFromMaterial(mameBackup);
         }
     }
@@ -180,6 +181,11 @@ public class PopInterfaceObj : MonoBehaviour
                 // timeout fires on the sixth tick, about 12 s in.
                 timeoutCounter = 10;
                 InvokeRepeating("GameRunCheck", 2.0f, 2.0f);
+            }
+            else
+            {
+                // No game to launch: the spot gets its look and collider back.
+                onGameEnded();
             }
 
 
