@@ -205,6 +205,7 @@ public class RoomTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        var url = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
         var server = new Thread(() => Serve(listener, "{\"mFile0\": \"shot.png\"}", "{\"mFile0\": \"web.mp4\"}")) { IsBackground = true };
         server.Start();
         using (var room = new Room())
@@ -212,7 +213,7 @@ public class RoomTests
             room.Model("Cab.glb", "POPPER0:mesh");
             room.Settings["displaySetup"] = new JArray(Screen(0, 1));
             room.Settings["UsePopperWeb"] = 1;
-            room.Settings["URL"] = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            room.Settings["URL"] = url;
             File.WriteAllBytes("shot.png", Png);
             room.Start();
 
@@ -226,7 +227,7 @@ public class RoomTests
         using (var room = new Room())
         {
             room.Settings["UsePopperWeb"] = 1;
-            room.Settings["URL"] = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            room.Settings["URL"] = url;
             room.Start();
             for (int i = 0; i < 250; i++) { room.Frames(1); Thread.Sleep(5); }
             // With the server gone it retries 2 s after the first close, then every 10 s.
