@@ -22,7 +22,7 @@ public class SQLiteObj : MonoBehaviour
     /// </summary>
     public int getGameID(string GameTag, string searchField)
     {
-        int gameIdNotFound = -1;
+        int foundGameID = -1;
         // Relies on Start having created the connection first. It is closed, not disposed, after
         // each lookup, so the next lookup can open it again.
         try
@@ -48,12 +48,12 @@ public class SQLiteObj : MonoBehaviour
                 // log the data in the console for testing
 
                 Debug.Log("id: " + reader[0].ToString());
-                gameIdNotFound = reader.GetInt32(0);
+                foundGameID = reader.GetInt32(0);
             }
 
 
             DatabaseConnection.Close(); // close the connection to the database
-            return gameIdNotFound;
+            return foundGameID;
 
         }
         finally
