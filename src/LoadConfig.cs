@@ -124,20 +124,20 @@ public class LoadConfig : MonoBehaviour
 
     private void MinimizePlayer()
     {
-        IntPtr hInst = FindWindow(null, "PopperVRMirror");
-        ShowWindow(hInst, 2);
-        Debug.Log("hiding window" + hInst);
+        IntPtr mirrorWindow = FindWindow(null, "PopperVRMirror");
+        ShowWindow(mirrorWindow, 2);
+        Debug.Log("hiding window" + mirrorWindow);
     }
 
     private int GetPUPMonitor(int PUPID)
     {
         // The monitor is taken from the window's top-left corner, so a window spanning two
         // monitors reports the one holding that corner.
-        IntPtr PUAIP = FindWindow(null, "POPSCREEN" + PUPID);
+        IntPtr popScreenWindow = FindWindow(null, "POPSCREEN" + PUPID);
         RECT apprect = new RECT();
         // If no window with this title exists, the rect stays all zeros and the monitor found is
         // the one at point 0,0.
-        GetWindowRect(PUAIP, ref apprect);
+        GetWindowRect(popScreenWindow, ref apprect);
         Debug.Log("Found Rect " + apprect.top + " " + apprect.left);
         myMonitors mon = new myMonitors();
         int MonitorNumber = mon.myMonitorFromPoint(apprect.left, apprect.top);
@@ -446,12 +446,12 @@ public class LoadConfig : MonoBehaviour
                                 // The black 1x1 texture put in next stands in until the first
                                 // video frame is drawn.
                                 video.Pause();
-                                var tempmat = new Texture2D(1, 1);
-                                tempmat.SetPixel(0, 0, Color.black);
+                                var tempTexture = new Texture2D(1, 1);
+                                tempTexture.SetPixel(0, 0, Color.black);
                                 // Resize sets new dimensions and leaves the contents undefined, so
                                 // the black pixel set just above is not kept.
-                                tempmat.Resize(10, 10);
-                                video.gameObject.GetComponent<Renderer>().material.mainTexture = tempmat;
+                                tempTexture.Resize(10, 10);
+                                video.gameObject.GetComponent<Renderer>().material.mainTexture = tempTexture;
 
 
                                 if (displayData[a]["invertX"].AsInt == 1)
@@ -526,22 +526,22 @@ public class LoadConfig : MonoBehaviour
                     lt.color = hexToColor(namedata[2]);
                     // Intensity in the name is a percent; with lights at 50, a name value of 150
                     // gives 1.5 * 0.5 = 0.75.
-                    float tint = (float.Parse(namedata[3], System.Globalization.CultureInfo.InvariantCulture) / 100.0f);
+                    float intensity = (float.Parse(namedata[3], System.Globalization.CultureInfo.InvariantCulture) / 100.0f);
                     // The undimmed value is kept so setDimmerValue can rescale from it later
                     // without compounding earlier dimming.
-                    ltinfo.OriginalIntensity = tint;
-                    tint = (tint * dimmerValue);
+                    ltinfo.OriginalIntensity = intensity;
+                    intensity = (intensity * dimmerValue);
                     // A zero dimmer or intensity would turn the light off, so it is kept just
                     // barely on.
-                    if (tint <= 0)
+                    if (intensity <= 0)
                     {
-                        tint = 0.1f;
+                        intensity = 0.1f;
                     }
-                    if (tint >= 8)
+                    if (intensity >= 8)
                     {
-                        tint = 8.0f; //allegedly the cap for unity lighting
+                        intensity = 8.0f; //allegedly the cap for unity lighting
                     }
-                    lt.intensity = tint;
+                    lt.intensity = intensity;
                 }
                 catch (Exception e)
                 {
@@ -835,18 +835,18 @@ public class LoadConfig : MonoBehaviour
         {
             // fValue is a percent; e.g. base 1.5 at 40 gives 0.6. Every Light in loaded scenes is
             // expected to carry myLightInfo, else this throws.
-            float tint=light.gameObject.GetComponent<myLightInfo>().OriginalIntensity*(fValue/100.0f);
-            if (tint <= 0)
+            float intensity=light.gameObject.GetComponent<myLightInfo>().OriginalIntensity*(fValue/100.0f);
+            if (intensity <= 0)
             {
                 // The floor here is 0.5, unlike the 0.1 used when lights are first made.
-                tint = 0.5f;
+                intensity = 0.5f;
             }
             else
-            if (tint>8)
+            if (intensity>8)
             {
-                tint = 8.0f; //allegedly the cap for unity lighting
+                intensity = 8.0f; //allegedly the cap for unity lighting
             }
-            light.intensity = tint;
+            light.intensity = intensity;
         }
     }
     void PrepareCompleted(VideoPlayer vp)
@@ -876,10 +876,10 @@ public class LoadConfig : MonoBehaviour
                         if (myV.enabled == false)
                         {
                             myV.enabled = true;
-                            var tempmat = new Texture2D(1, 1);
-                            tempmat.SetPixel(0, 0, Color.black);
-                            tempmat.Resize(myV.gameObject.GetComponent<Renderer>().material.mainTexture.width, myV.gameObject.GetComponent<Renderer>().material.mainTexture.height);
-                            myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempmat;
+                            var tempTexture = new Texture2D(1, 1);
+                            tempTexture.SetPixel(0, 0, Color.black);
+                            tempTexture.Resize(myV.gameObject.GetComponent<Renderer>().material.mainTexture.width, myV.gameObject.GetComponent<Renderer>().material.mainTexture.height);
+                            myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempTexture;
                             myV.url = (string)tFile;
                             myV.Play();
                         }
@@ -897,10 +897,10 @@ public class LoadConfig : MonoBehaviour
                         myV.Pause();
                         myV.enabled = false;
                         byte[] tBuffer = File.ReadAllBytes((string)tFile);
-                        var tempmat = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                        var tempTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                         // LoadImage resizes the 2x2 texture to the image's size.
-                        ImageConversion.LoadImage(tempmat, tBuffer);
-                        myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempmat;
+                        ImageConversion.LoadImage(tempTexture, tBuffer);
+                        myV.gameObject.GetComponent<Renderer>().material.mainTexture = tempTexture;
                     }
                     curFileName[i] = (string)tFile;
                 }
