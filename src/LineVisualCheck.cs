@@ -17,7 +17,6 @@ public class LineVisualCheck : MonoBehaviour
 
     void Start()
     {
-        lastPosition = new Vector3();
         lastPosition = transform.position;
 
         GetComponent<XRInteractorLineVisual>().enabled = false;
@@ -89,7 +88,7 @@ public class LineVisualCheck : MonoBehaviour
         if (alwaysOff)
             return;
 
-        RaycastHit hit = new RaycastHit();
+        RaycastHit hit;
 
         // Only the invalid gradient is swapped: green when the ray has any 3D hit, red otherwise.
         // The valid-target colour is left as set on the line visual.

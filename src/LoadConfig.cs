@@ -710,7 +710,6 @@ public class LoadConfig : MonoBehaviour
                 (tStr.IndexOf("POPPLAYMP4") == 0) || (tStr.IndexOf("POPPLAYURL") == 0)|| (tStr.IndexOf("POPRUNBAT") == 0)
                 )
             {
-                string[] namedata = gofound.name.Split('_');
                 Debug.Log("FOUND POPLAUNCH!!!! " + gofound.name);
                 gofound.gameObject.AddComponent<BoxCollider>();
             }
@@ -1001,8 +1000,8 @@ public class LoadConfig : MonoBehaviour
         if (trackHomeMode == 3)
         {
             XRRigLink.GetComponent<XRRig>().cameraGameObject.transform.position = cameraHomePos.transform.position;
-            XRRigLink.GetComponent<XRRig>().cameraGameObject.transform.transform.rotation = cameraHomePos.transform.rotation;
-            XRRigLink.GetComponent<XRRig>().cameraGameObject.transform.transform.localScale = cameraHomePos.transform.localScale;
+            XRRigLink.GetComponent<XRRig>().cameraGameObject.transform.rotation = cameraHomePos.transform.rotation;
+            XRRigLink.GetComponent<XRRig>().cameraGameObject.transform.localScale = cameraHomePos.transform.localScale;
         }
         else
         if (trackHomeMode == 4)
