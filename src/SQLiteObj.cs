@@ -52,7 +52,6 @@ public class SQLiteObj : MonoBehaviour
             }
 
 
-            DatabaseConnection.Close(); // close the connection to the database
             return foundGameID;
 
         }
